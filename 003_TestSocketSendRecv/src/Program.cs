@@ -24,7 +24,7 @@ namespace TestSocketSendRecv
             socketSender.OnCanSend += socketSender_OnCanSend;
             socketSender.Start();
             string input = Console.ReadLine();
-            while (input != "exit")
+            while (input != null && input != "exit")
             {
                 // Each typed line gets the next number, starting at 1.
                 data++;
