@@ -16,7 +16,7 @@ namespace TestSocketSendRecv
 
         static void Main(string[] args)
         {
-            int data = 0;
+            int number = 0;
             SocketSender<SocketData, ResponseData> socketSender = new SocketSender<SocketData, ResponseData>(8000, 10000, true);
             socketSender.OnClientConnect += clientConnected;
             socketSender.OnResponseRecieved += responseRecieved;
@@ -27,8 +27,8 @@ namespace TestSocketSendRecv
             while (input != null && input != "exit")
             {
                 // Each typed line gets the next number, starting at 1.
-                data++;
-                socketSender.SendData(new SocketData(data, DateTime.Now));
+                number++;
+                socketSender.SendData(new SocketData(number, DateTime.Now));
                 input = Console.ReadLine();
             }
             socketSender.Dispose();
