@@ -9,17 +9,17 @@ namespace ConsoleReciver
         static void Main(string[] args)
         {
             SocketReciever<SocketData, ResponseData> socketReciver = new SocketReciever<SocketData, ResponseData>("localhost", 8000);
-            socketReciver.OnConnectionChanged += new SocketReciever<SocketData, ResponseData>.ConnectionChanged(socketReciver_OnConnectionChanged);
-            socketReciver.OnNewData += new SocketReciever<SocketData, ResponseData>.NewData(socketReciver_OnNewData);
+            socketReciver.OnConnectionChanged += socketReciver_OnConnectionChanged;
+            socketReciver.OnNewData += socketReciver_OnNewData;
             socketReciver.Start(5000);
-            string test = Console.ReadLine();
+            string input = Console.ReadLine();
             // A null from ReadLine means standard input has closed, so the loop ends as it does on
             // "exit" and still reaches Stop.
-            while (test != null && test != "exit")
+            while (input != null && input != "exit")
             {
                 // Each typed line goes back paired with the local time it was read.
-                socketReciver.SendResponse(new ResponseData(test, DateTime.Now));
-                test = Console.ReadLine();
+                socketReciver.SendResponse(new ResponseData(input, DateTime.Now));
+                input = Console.ReadLine();
             }
             // Stop runs only after the input loop ends, so the socket keeps receiving while the
             // user types.
